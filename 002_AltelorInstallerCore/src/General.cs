@@ -189,7 +189,7 @@ namespace Altelor.Installer.Core
                 Installer.MySqlUsername,
                 isWeb ? Installer.MySqlPassword : SecurityFunctions.Encrypt(Installer.MySqlPassword),
                 uint.Parse(Installer.MySqlServerPort),
-                environment == AltelorEnvironment.Live ? Installer.DatabaseName : Installer.DatabaseName + "test");
+                environment == AltelorEnvironment.Production ? Installer.DatabaseName : Installer.DatabaseName + "test");
 
             if (isWeb)
             {

@@ -1125,10 +1125,10 @@ namespace Altelor.Installer.Core
             {
                 General.Log("Creating Altelor test database");
 
-                var dropDbCommand = $"-uroot -pMYSQL_ROOT_PASSWORD_PLACEHOLDER -e\"DROP DATABASE `{escapedDatabaseName}test`;\"";
+                var dropDbCommand = $"-uroot -pROOT_PASSWORD_PLACEHOLDER -e\"DROP DATABASE `{escapedDatabaseName}test`;\"";
                 General.ExecuteCommand($"{mySqlInstallDirectory}\\bin\\mysql.exe", dropDbCommand, false);
 
-                var createDbCommand = $"-uroot -pMYSQL_ROOT_PASSWORD_PLACEHOLDER -e\"CREATE DATABASE `{escapedDatabaseName}test` /*!40100 COLLATE 'utf8mb4_unicode_ci' */;\"";
+                var createDbCommand = $"-uroot -pROOT_PASSWORD_PLACEHOLDER -e\"CREATE DATABASE `{escapedDatabaseName}test` /*!40100 COLLATE 'utf8mb4_unicode_ci' */;\"";
                 General.ExecuteCommand($"{mySqlInstallDirectory}\\bin\\mysql.exe", createDbCommand, false);
 
                 // Copy database schema
@@ -1154,10 +1154,10 @@ namespace Altelor.Installer.Core
             {
                 General.Log("Creating Altelor database");
 
-                var dropDbCommand = $"-uroot -pMYSQL_ROOT_PASSWORD_PLACEHOLDER -e\"DROP DATABASE `{escapedDatabaseName}`;\"";
+                var dropDbCommand = $"-uroot -pROOT_PASSWORD_PLACEHOLDER -e\"DROP DATABASE `{escapedDatabaseName}`;\"";
                 General.ExecuteCommand($"{mySqlInstallDirectory}\\bin\\mysql.exe", dropDbCommand, false);
 
-                var createDbCommand = $"-uroot -pMYSQL_ROOT_PASSWORD_PLACEHOLDER -e\"CREATE DATABASE `{escapedDatabaseName}` /*!40100 COLLATE 'utf8mb4_unicode_ci' */;\"";
+                var createDbCommand = $"-uroot -pROOT_PASSWORD_PLACEHOLDER -e\"CREATE DATABASE `{escapedDatabaseName}` /*!40100 COLLATE 'utf8mb4_unicode_ci' */;\"";
                 General.ExecuteCommand($"{mySqlInstallDirectory}\\bin\\mysql.exe", createDbCommand, false);
             }
 
