@@ -1011,10 +1011,9 @@ namespace Altelor.Installer.Core
         {
             using (var service = new ServiceController())
             {
-                service.ServiceName = altelorServiceName;
-
                 try
                 {
+                    service.ServiceName = altelorServiceName;
                     if (service.Status == ServiceControllerStatus.Running)
                     {
                         service.Stop();

@@ -32,6 +32,7 @@ namespace SevenZip
 
         public void ExtractArchive(string directory)
         {
+            Directory.CreateDirectory(directory);
             using (var archive = SevenZipArchive.Open(archiveFileName))
             {
                 foreach (var entry in archive.Entries)
