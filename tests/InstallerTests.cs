@@ -63,7 +63,15 @@ namespace Altelor.Installer.Tests
                 Directory.Delete(InstallFolder, true);
             }
 
-            Query("DROP USER IF EXISTS 'altelor'@'%'", "root", "ROOT_PASSWORD_PLACEHOLDER");
+            try
+            {
+                Query("DROP USER IF EXISTS 'altelor'@'%'", "root", "ROOT_PASSWORD_PLACEHOLDER");
+            }
+            catch (MySqlException)
+            {
+                // A new server: root has no password yet, and the user is not there.
+            }
+
             RunMySqlComponents("1");
 
             Assert.Contains("port=3306", File.ReadAllText(Path.Combine(InstallFolder, "MySQL", "my.ini")));
