@@ -80,6 +80,7 @@ namespace Altelor.Installer.Tests
             Assert.Contains("netsh advfirewall firewall add rule name=MySQL dir=in action=allow protocol=tcp localport=3306", File.ReadAllText(CommandLog));
 
             File.Delete(Path.Combine(Path.GetTempPath(), "applicationHost.config"));
+            File.Delete(Path.Combine(Path.GetTempPath(), "ScheduledTasks.txt"));
             Assert.Equal(ActionResult.Success, Core.Installer.InstallAltelor(NewInstallSession()));
 
             Assert.True(File.Exists(Path.Combine(InstallFolder, "Altelor.Server", "Resources", "Server.txt")));
@@ -90,6 +91,9 @@ namespace Altelor.Installer.Tests
             Assert.Contains("sc create AltelorServer binPath= " + Path.Combine(InstallFolder, "Altelor.Server", "Altelor.Server.exe"), commands);
             Assert.Contains("net share Altelor.Files=" + Path.Combine(InstallFolder, "Altelor.Files"), commands);
             Assert.Contains("site name=\"AltelorWeb\" binding=\"*:8443\"", File.ReadAllText(Path.Combine(Path.GetTempPath(), "applicationHost.config")));
+            var task = File.ReadAllText(Path.Combine(Path.GetTempPath(), "ScheduledTasks.txt"));
+            Assert.Contains("exec=\"" + Path.Combine(InstallFolder, "Altelor.PrintHelper", "Altelor.PrintHelper.exe") + "\"", task);
+            Assert.Contains("interval=\"00:01:00\"", task);
             var shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "Altelor (Training and Test).lnk");
             Assert.Contains("Arguments=/Environment Test", File.ReadAllText(shortcut));
         }
