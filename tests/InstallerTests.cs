@@ -102,8 +102,18 @@ namespace Altelor.Installer.Tests
         public void MySqlComponentsLeavesTheDatabaseAloneWhenNotChecked()
         {
             RunMySqlComponents("0");
+            // Run on its own, without the installer's handle.
+            var tool = System.Diagnostics.Process.Start("mono", $"\"{typeof(MySqlComponents.Installer).Assembly.Location}\" - - - altelor Secret 3306 0 \"{InstallFolder}\"");
+            tool.WaitForExit();
 
+            Assert.Equal(0, tool.ExitCode);
             Assert.False(File.Exists(CommandLog));
+        }
+
+        [Fact]
+        public void MySqlComponentsStopsWhenAProgramDoesNotStart()
+        {
+            Assert.Throws<System.ComponentModel.Win32Exception>(() => MySqlComponents.General.ExecuteCommand(Path.Combine(InstallFolder, "missing.exe"), string.Empty, false));
         }
 
         [Fact]

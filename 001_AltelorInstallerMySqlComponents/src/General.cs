@@ -31,8 +31,9 @@ namespace Altelor.Installer.MySqlComponents
                 bool hideArguments = arguments != null && (arguments.Contains("--password") || arguments.Contains("IDENTIFIED BY"));
                 General.Log(fileName + " " + (hideArguments ? "(arguments hidden)" : arguments));
                 ProcessStartInfo processStartInfo = new ProcessStartInfo(fileName, arguments);
-                processStartInfo.RedirectStandardOutput = true;
-                processStartInfo.UseShellExecute = false;
+                // The runas verb only applies through the shell, which cannot redirect the output.
+                processStartInfo.RedirectStandardOutput = !asAdministrator;
+                processStartInfo.UseShellExecute = asAdministrator;
                 processStartInfo.CreateNoWindow = true;
                 processStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
                 if (asAdministrator)
@@ -40,15 +41,22 @@ namespace Altelor.Installer.MySqlComponents
                     processStartInfo.Verb = "runas";
                 }
 
-                Process process = new Process();
-                process.StartInfo = processStartInfo;
-                process.Start();
-                General.Log(process.StandardOutput.ReadToEnd());
-                process.WaitForExit();
+                using (Process process = new Process())
+                {
+                    process.StartInfo = processStartInfo;
+                    process.Start();
+                    if (!asAdministrator)
+                    {
+                        General.Log(process.StandardOutput.ReadToEnd());
+                    }
+
+                    process.WaitForExit();
+                }
             }
             catch (Exception ex)
             {
                 General.Log(ex.ToString());
+                throw;
             }
         }
 

@@ -126,8 +126,8 @@ namespace Altelor.Installer.MySqlComponents
                 RegisterMySqlFirewall();
             }
 
-            transaction.Commit();
-            transaction.Close();
+            transaction?.Commit();
+            transaction?.Close();
         }
 
         /// <summary>
