@@ -81,6 +81,9 @@ namespace Altelor.Installer.Tests
 
             File.Delete(Path.Combine(Path.GetTempPath(), "applicationHost.config"));
             File.Delete(Path.Combine(Path.GetTempPath(), "ScheduledTasks.txt"));
+            // An archive left from an earlier install is replaced by a fresh download.
+            Directory.CreateDirectory(Path.Combine(InstallFolder, "Upgrade"));
+            File.WriteAllText(Path.Combine(InstallFolder, "Upgrade", "Altelor.Server.7z"), "stale");
             Assert.Equal(ActionResult.Success, Core.Installer.InstallAltelor(NewInstallSession()));
 
             Assert.True(File.Exists(Path.Combine(InstallFolder, "Altelor.Server", "Resources", "Server.txt")));
@@ -90,7 +93,11 @@ namespace Altelor.Installer.Tests
             var commands = File.ReadAllText(CommandLog);
             Assert.Contains("sc create AltelorServer binPath= " + Path.Combine(InstallFolder, "Altelor.Server", "Altelor.Server.exe"), commands);
             Assert.Contains("net share Altelor.Files=" + Path.Combine(InstallFolder, "Altelor.Files"), commands);
-            Assert.Contains("site name=\"AltelorWeb\" binding=\"*:8443\"", File.ReadAllText(Path.Combine(Path.GetTempPath(), "applicationHost.config")));
+            Assert.DoesNotContain("ANONYMOUS LOGON,FULL", commands);
+            Assert.DoesNotContain("ANONYMOUS LOGON:(OI)(CI)F", commands);
+            var site = File.ReadAllText(Path.Combine(Path.GetTempPath(), "applicationHost.config"));
+            Assert.Contains("site name=\"AltelorWeb\" binding=\"*:8443\"", site);
+            Assert.Contains("certificateHash=\"68cd8409644666d70758e67b72c1cadb02b05c5e\"", site);
             var task = File.ReadAllText(Path.Combine(Path.GetTempPath(), "ScheduledTasks.txt"));
             Assert.Contains("exec=\"" + Path.Combine(InstallFolder, "Altelor.PrintHelper", "Altelor.PrintHelper.exe") + "\"", task);
             Assert.Contains("interval=\"00:01:00\"", task);
@@ -138,7 +145,9 @@ namespace Altelor.Installer.Tests
             Assert.Equal(ActionResult.Success, Uninstaller.UninstallAltelor(new Session()));
 
             Assert.False(File.Exists(Path.Combine(desktop, "Altelor.lnk")));
-            Assert.Contains("sc delete AltelorServer", File.ReadAllText(CommandLog));
+            var commands = File.ReadAllText(CommandLog);
+            Assert.Contains("sc delete AltelorServer", commands);
+            Assert.Contains("--remove AltelorMySQL", commands);
         }
 
         [Fact]

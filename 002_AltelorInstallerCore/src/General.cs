@@ -84,10 +84,11 @@ namespace Altelor.Installer.Core
 
             try
             {
+                // The runas verb only applies through the shell, which cannot redirect the output.
                 var startInfo = new ProcessStartInfo(fileName, arguments)
                 {
-                    RedirectStandardOutput = true,
-                    UseShellExecute = false,
+                    RedirectStandardOutput = !asAdministrator,
+                    UseShellExecute = asAdministrator,
                     CreateNoWindow = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
@@ -97,14 +98,15 @@ namespace Altelor.Installer.Core
                     startInfo.Verb = "runas";
                 }
 
-                var p = new Process
+                using (var p = new Process
                 {
                     StartInfo = startInfo
-                };
-
-                p.Start();
-                output = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
+                })
+                {
+                    p.Start();
+                    output = asAdministrator ? string.Empty : p.StandardOutput.ReadToEnd();
+                    p.WaitForExit();
+                }
             }
             catch (Exception e)
             {

@@ -320,8 +320,8 @@ namespace Altelor.Installer.Core
                 Directory.CreateDirectory(attachmentsPath);
             }
 
-            General.ExecuteAdministratorCommand($"net share Altelor.Attachments=\"{attachmentsPath}\" /GRANT:Everyone,FULL /GRANT:\"ANONYMOUS LOGON\",FULL /UNLIMITED /REMARK:\"Altelor Attachments\"");
-            General.ExecuteAdministratorCommand($"icacls \"{attachmentsPath}\" /grant:r \"Everyone\":(OI)(CI)F /grant:r \"ANONYMOUS LOGON\":(OI)(CI)F");
+            General.ExecuteAdministratorCommand($"net share Altelor.Attachments=\"{attachmentsPath}\" /GRANT:Everyone,FULL /UNLIMITED /REMARK:\"Altelor Attachments\"");
+            General.ExecuteAdministratorCommand($"icacls \"{attachmentsPath}\" /grant:r \"Everyone\":(OI)(CI)F");
         }
 
         private static void CreateAltelorFilesShare()
@@ -343,8 +343,8 @@ namespace Altelor.Installer.Core
                 }
             }
 
-            General.ExecuteAdministratorCommand($"net share Altelor.Files=\"{altelorFilesPath}\" /GRANT:Everyone,FULL /GRANT:\"ANONYMOUS LOGON\",FULL /UNLIMITED /REMARK:\"Altelor Files\"");
-            General.ExecuteAdministratorCommand($"icacls \"{altelorFilesPath}\" /grant:r \"Everyone\":(OI)(CI)F /grant:r \"ANONYMOUS LOGON\":(OI)(CI)F");
+            General.ExecuteAdministratorCommand($"net share Altelor.Files=\"{altelorFilesPath}\" /GRANT:Everyone,FULL /UNLIMITED /REMARK:\"Altelor Files\"");
+            General.ExecuteAdministratorCommand($"icacls \"{altelorFilesPath}\" /grant:r \"Everyone\":(OI)(CI)F");
         }
 
         private static void CreateAltelorSupportShare()
@@ -358,8 +358,8 @@ namespace Altelor.Installer.Core
                 Directory.CreateDirectory(path);
             }
 
-            General.ExecuteAdministratorCommand($"net share Altelor.Support=\"{path}\" /GRANT:Everyone,FULL /GRANT:\"ANONYMOUS LOGON\",FULL /UNLIMITED /REMARK:\"Altelor Support\"");
-            General.ExecuteAdministratorCommand($"icacls \"{path}\" /grant:r \"Everyone\":(OI)(CI)F /grant:r \"ANONYMOUS LOGON\":(OI)(CI)F");
+            General.ExecuteAdministratorCommand($"net share Altelor.Support=\"{path}\" /GRANT:Everyone,FULL /UNLIMITED /REMARK:\"Altelor Support\"");
+            General.ExecuteAdministratorCommand($"icacls \"{path}\" /grant:r \"Everyone\":(OI)(CI)F");
         }
 
         private static void CreateAltelorWinShare()
@@ -428,11 +428,13 @@ namespace Altelor.Installer.Core
 
                     var filePath = Path.Combine(upgradePath, "Altelor.7z");
                     General.Log($"Downloading '{fileName}' to '{filePath}'");
-                    if (!File.Exists(filePath))
+                    if (File.Exists(filePath))
                     {
-                        client.DownloadFile(url, filePath);
-                        General.Log($"Finished downloading '{fileName}'");
+                        File.Delete(filePath);
                     }
+
+                    client.DownloadFile(url, filePath);
+                    General.Log($"Finished downloading '{fileName}'");
                 }
             }
             catch (Exception ex)
@@ -529,11 +531,13 @@ namespace Altelor.Installer.Core
 
                     var filePath = Path.Combine(upgradePath, "Altelor.Server.7z");
                     General.Log($"Downloading '{fileName}' to '{filePath}'");
-                    if (!File.Exists(filePath))
+                    if (File.Exists(filePath))
                     {
-                        client.DownloadFile(url, filePath);
-                        General.Log($"Finished downloading '{fileName}'");
+                        File.Delete(filePath);
                     }
+
+                    client.DownloadFile(url, filePath);
+                    General.Log($"Finished downloading '{fileName}'");
                 }
             }
             catch (Exception ex)
@@ -559,11 +563,13 @@ namespace Altelor.Installer.Core
 
                     var filePath = Path.Combine(upgradePath, "Altelor.PrintHelper.7z");
                     General.Log($"Downloading '{fileName}' to '{filePath}'");
-                    if (!File.Exists(filePath))
+                    if (File.Exists(filePath))
                     {
-                        client.DownloadFile(url, filePath);
-                        General.Log($"Finished downloading '{fileName}'");
+                        File.Delete(filePath);
                     }
+
+                    client.DownloadFile(url, filePath);
+                    General.Log($"Finished downloading '{fileName}'");
                 }
             }
             catch (Exception ex)
@@ -587,11 +593,13 @@ namespace Altelor.Installer.Core
 
                     var filePath = Path.Combine(upgradePath, "Altelor.Server.Updater.7z");
                     General.Log($"Downloading 'Altelor.Server.Updater.7z' to '{filePath}'");
-                    if (!File.Exists(filePath))
+                    if (File.Exists(filePath))
                     {
-                        client.DownloadFile("https://files.example/public/Altelor.Server.Updater.7z", filePath);
-                        General.Log("Finished downloading 'Altelor.Server.Updater.7z'");
+                        File.Delete(filePath);
                     }
+
+                    client.DownloadFile("https://files.example/public/Altelor.Server.Updater.7z", filePath);
+                    General.Log("Finished downloading 'Altelor.Server.Updater.7z'");
                 }
             }
             catch (Exception ex)
@@ -642,11 +650,13 @@ namespace Altelor.Installer.Core
 
                     var filePath = Path.Combine(upgradePath, "Altelor.Web.7z");
                     General.Log($"Downloading '{fileName}' to '{filePath}'");
-                    if (!File.Exists(filePath))
+                    if (File.Exists(filePath))
                     {
-                        client.DownloadFile(url, filePath);
-                        General.Log($"Finished downloading '{fileName}'");
+                        File.Delete(filePath);
                     }
+
+                    client.DownloadFile(url, filePath);
+                    General.Log($"Finished downloading '{fileName}'");
                 }
             }
             catch (Exception ex)
@@ -728,9 +738,10 @@ namespace Altelor.Installer.Core
             General.Log($"Extracting Altelor to '{clientPath}'");
             try
             {
-                var extractor = new SevenZipExtractor(clientFile);
-
-                extractor.ExtractArchive(clientPath);
+                using (var extractor = new SevenZipExtractor(clientFile))
+                {
+                    extractor.ExtractArchive(clientPath);
+                }
 
             }
             catch (Exception ex)
@@ -752,12 +763,13 @@ namespace Altelor.Installer.Core
             General.Log($"Extracting Altelor Server to '{serverPath}'");
             try
             {
-                var extractor = new SevenZipExtractor(serverFile)
+                using (var extractor = new SevenZipExtractor(serverFile)
                                 {
                                     PreserveDirectoryStructure = true
-                                };
-
-                extractor.ExtractArchive(serverPath);
+                                })
+                {
+                    extractor.ExtractArchive(serverPath);
+                }
 
             }
             catch (Exception ex)
@@ -781,12 +793,13 @@ namespace Altelor.Installer.Core
             try
             {
 
-                var extractor = new SevenZipExtractor(printFile)
+                using (var extractor = new SevenZipExtractor(printFile)
                                 {
                                     PreserveDirectoryStructure = true
-                                };
-
-                extractor.ExtractArchive(printPath);
+                                })
+                {
+                    extractor.ExtractArchive(printPath);
+                }
 
             }
             catch (Exception ex)
@@ -809,12 +822,13 @@ namespace Altelor.Installer.Core
 
             try
             {
-                var extractor = new SevenZipExtractor(updaterFile)
+                using (var extractor = new SevenZipExtractor(updaterFile)
                                 {
                                     PreserveDirectoryStructure = true
-                                };
-
-                extractor.ExtractArchive(updaterPath);
+                                })
+                {
+                    extractor.ExtractArchive(updaterPath);
+                }
 
             }
             catch (Exception ex)
@@ -836,16 +850,18 @@ namespace Altelor.Installer.Core
             General.Log($"Extracting Altelor Web to '{webPath}'");
             try
             {
-                var extractor = new SevenZipExtractor(webFile)
+                using (var extractor = new SevenZipExtractor(webFile)
                                 {
                                     PreserveDirectoryStructure = true
-                                };
-
-                extractor.ExtractArchive(webPath);
+                                })
+                {
+                    extractor.ExtractArchive(webPath);
+                }
             }
             catch (Exception ex)
             {
                 General.Log($"Unable to extract 7-zip archive. {ex.Message}");
+                throw;
             }
         }
 
@@ -905,7 +921,7 @@ namespace Altelor.Installer.Core
                     var bindingInformation = $"*:{webPort}";
                     var physicalPath = Path.Combine(installFolder, "Altelor.Web");
 
-                    var certHash = Encoding.ASCII.GetBytes("68cd8409644666d70758e67b72c1cadb02b05c5e");
+                    var certHash = System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse("68cd8409644666d70758e67b72c1cadb02b05c5e").Value;
 
                     var webSite = serverManager.Sites.Add(webInstanceName, bindingInformation, physicalPath, certHash);
                     webSite.ServerAutoStart = true;
@@ -928,7 +944,7 @@ namespace Altelor.Installer.Core
             var extPort = Convert.ToInt32(altelorServerPort) + 1;
 
             General.ExecuteCommand($"netsh advfirewall firewall delete rule name=\"{altelorServiceName}\"");
-            General.ExecuteCommand($"netsh advfirewall firewall add rule name=\"{altelorServiceName}\" dir=in action=allow protocol=tcp localport={webPort}-{extPort}");
+            General.ExecuteCommand($"netsh advfirewall firewall add rule name=\"{altelorServiceName}\" dir=in action=allow protocol=tcp localport={(webChecked == "1" ? webPort + "," : string.Empty)}{altelorServerPort}-{extPort}");
             General.Log("Created firewall exception for Altelor Server");
         }
 

@@ -73,10 +73,10 @@ namespace Altelor.Installer.Core
 
             // Each delete has its own try so that one locked shortcut does not skip the others;
             // File.Delete does nothing when the file is absent.
-            try { File.Delete(Path.Combine(desktop, "Altelor.lnk")); } catch { }
-            try { File.Delete(Path.Combine(desktop, "Altelor (Training and Test).lnk")); } catch { }
-            try { File.Delete(Path.Combine(startMenu, "Altelor.lnk")); } catch { }
-            try { File.Delete(Path.Combine(startMenu, "Altelor (Training and Test).lnk")); } catch { }
+            try { File.Delete(Path.Combine(desktop, "Altelor.lnk")); } catch (Exception ex) { General.Log(ex.ToString()); }
+            try { File.Delete(Path.Combine(desktop, "Altelor (Training and Test).lnk")); } catch (Exception ex) { General.Log(ex.ToString()); }
+            try { File.Delete(Path.Combine(startMenu, "Altelor.lnk")); } catch (Exception ex) { General.Log(ex.ToString()); }
+            try { File.Delete(Path.Combine(startMenu, "Altelor (Training and Test).lnk")); } catch (Exception ex) { General.Log(ex.ToString()); }
         }
 
         private static void UninstallCertificate()
@@ -97,11 +97,20 @@ namespace Altelor.Installer.Core
             try
             {
                 General.Log("Stopping MySQL service...");
-                var service = new System.ServiceProcess.ServiceController {MachineName = ".", ServiceName = "AltelorMySQL"};
-                service.Stop();
-                // Stop only sends the request, so this waits up to five minutes for Stopped; a
-                // timeout throws into the catch and skips the unregister step.
-                service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(5));
+                try
+                {
+                    var service = new System.ServiceProcess.ServiceController {MachineName = ".", ServiceName = "AltelorMySQL"};
+                    service.Stop();
+                    // Stop only sends the request, so this waits up to five minutes for Stopped; a
+                    // service that is already stopped or a timeout is logged, and the kill and the
+                    // unregister step still run.
+                    service.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Stopped, TimeSpan.FromMinutes(5));
+                }
+                catch (Exception ex)
+                {
+                    General.Log(ex.ToString());
+                }
+
                 // Kills any database process that is still running after the service has stopped.
                 General.KillProcess("mysqld.exe");
 

@@ -2,6 +2,7 @@
  * Stand-in for SevenZipSharp, which drives the Windows 7z.dll. It keeps the called members and
  * hands the extraction on to SharpCompress.
  */
+using System;
 using System.IO;
 using SharpCompress.Archives;
 using SharpCompress.Archives.SevenZip;
@@ -19,7 +20,7 @@ namespace SevenZip
         }
     }
 
-    public sealed class SevenZipExtractor : SevenZipBase
+    public sealed class SevenZipExtractor : SevenZipBase, IDisposable
     {
         private readonly string archiveFileName;
 
@@ -43,6 +44,10 @@ namespace SevenZip
                     }
                 }
             }
+        }
+
+        public void Dispose()
+        {
         }
     }
 }

@@ -1,6 +1,7 @@
 /*
  * Stand-in for Microsoft.Web.Administration, which configures IIS on Windows. CommitChanges
- * records each added site as a line in applicationHost.config in the temporary folder.
+ * records each added site, with its certificate hash in hex, as a line in applicationHost.config
+ * in the temporary folder.
  */
 using System;
 using System.Collections.Generic;
@@ -17,13 +18,15 @@ namespace Microsoft.Web.Administration
         public string PhysicalPath { get; set; }
 
         public bool ServerAutoStart { get; set; }
+
+        internal byte[] CertificateHash { get; set; }
     }
 
     public sealed class SiteCollection : List<Site>
     {
         public Site Add(string name, string bindingInformation, string physicalPath, byte[] certificateHash)
         {
-            var site = new Site { Name = name, BindingInformation = bindingInformation, PhysicalPath = physicalPath };
+            var site = new Site { Name = name, BindingInformation = bindingInformation, PhysicalPath = physicalPath, CertificateHash = certificateHash };
             Add(site);
             return site;
         }
@@ -39,7 +42,7 @@ namespace Microsoft.Web.Administration
         {
             foreach (var site in Sites)
             {
-                File.AppendAllText(ConfigurationPath, $"site name=\"{site.Name}\" binding=\"{site.BindingInformation}\" physicalPath=\"{site.PhysicalPath}\" serverAutoStart=\"{site.ServerAutoStart}\"{Environment.NewLine}");
+                File.AppendAllText(ConfigurationPath, $"site name=\"{site.Name}\" binding=\"{site.BindingInformation}\" physicalPath=\"{site.PhysicalPath}\" serverAutoStart=\"{site.ServerAutoStart}\" certificateHash=\"{BitConverter.ToString(site.CertificateHash).Replace("-", string.Empty).ToLowerInvariant()}\"{Environment.NewLine}");
             }
         }
 
