@@ -151,7 +151,7 @@ namespace Altelor.Installer.Tests
         }
 
         [Fact]
-        public void SetupFormDataCollectPointsTheWebAtTheTestDatabase()
+        public void GetConnectionStringPointsTheWebAtTheTestDatabase()
         {
             Core.Installer.ServerName = "localhost";
             Core.Installer.MySqlUsername = "altelor";
@@ -159,8 +159,8 @@ namespace Altelor.Installer.Tests
             Core.Installer.MySqlServerPort = "3306";
             Core.Installer.DatabaseName = "altelor";
 
-            var test = new MySqlConnectionStringBuilder(General.SetupFormDataCollect(AltelorEnvironment.Test, true).Substring("XpoProvider=MySql;".Length));
-            var production = General.SetupFormDataCollect(AltelorEnvironment.Production, true);
+            var test = new MySqlConnectionStringBuilder(General.GetConnectionString(AltelorEnvironment.Test, true).Substring("XpoProvider=MySql;".Length));
+            var production = General.GetConnectionString(AltelorEnvironment.Production, true);
 
             Assert.Equal("altelortest", test.Database);
             Assert.Equal("Secret'1", test.Password);

@@ -184,7 +184,7 @@ namespace Altelor.Installer.Core
             session.Message(InstallMessage.Progress, progressRecord);
         }
 
-        public static string SetupFormDataCollect(AltelorEnvironment environment, bool isWeb = false)
+        public static string GetConnectionString(AltelorEnvironment environment, bool isWeb = false)
         {
             var connectionStringPartial = BuildConnectionString(
                 Installer.ServerName,

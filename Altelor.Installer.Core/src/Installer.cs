@@ -243,11 +243,11 @@ namespace Altelor.Installer.Core
             var extPort = Convert.ToInt32(altelorServerPort) + 1;
 
             General.ExecuteCommand($"netsh http delete sslcert ipport=0.0.0.0:{webPort}");
-            General.ExecuteCommand($"netsh http add sslcert ipport=0.0.0.0:{webPort} certhash=68cd8409644666d70758e67b72c1cadb02b05c5e appid={{626cf7ab-fe5f-449c-997e-dea17a14104f}}");
+            General.ExecuteCommand($"netsh http add sslcert ipport=0.0.0.0:{webPort} certhash={Constant.CertificateHash} appid={{626cf7ab-fe5f-449c-997e-dea17a14104f}}");
             General.ExecuteCommand($"netsh http delete sslcert ipport=0.0.0.0:{serviceListenerPort}");
-            General.ExecuteCommand($"netsh http add sslcert ipport=0.0.0.0:{serviceListenerPort} certhash=68cd8409644666d70758e67b72c1cadb02b05c5e appid={{cced9f7f-0cd5-4f14-bd90-b0a16cbb6b22}}");
+            General.ExecuteCommand($"netsh http add sslcert ipport=0.0.0.0:{serviceListenerPort} certhash={Constant.CertificateHash} appid={{cced9f7f-0cd5-4f14-bd90-b0a16cbb6b22}}");
             General.ExecuteCommand($"netsh http delete sslcert ipport=0.0.0.0:{extPort}");
-            General.ExecuteCommand($"netsh http add sslcert ipport=0.0.0.0:{extPort} certhash=68cd8409644666d70758e67b72c1cadb02b05c5e appid={{cced9f7f-0cd5-4f14-bd90-b0a16cbb6b22}}");
+            General.ExecuteCommand($"netsh http add sslcert ipport=0.0.0.0:{extPort} certhash={Constant.CertificateHash} appid={{cced9f7f-0cd5-4f14-bd90-b0a16cbb6b22}}");
         }
 
         private static void CopyClientFiles()
@@ -334,9 +334,9 @@ namespace Altelor.Installer.Core
                 Directory.CreateDirectory(altelorFilesPath);
             }
 
-            foreach (var shareName in new[] { "ABA", "CardImages", "EmailBatchDefaultImages", "EmailBatchImages", "EmailDefaultImages", "Export", "ExportServer", "NoteImages", "ProductImages", "SignatureImages", "TemporaryFiles" })
+            foreach (var folderName in new[] { "ABA", "CardImages", "EmailBatchDefaultImages", "EmailBatchImages", "EmailDefaultImages", "Export", "ExportServer", "NoteImages", "ProductImages", "SignatureImages", "TemporaryFiles" })
             {
-                var path = Path.Combine(altelorFilesPath, shareName);
+                var path = Path.Combine(altelorFilesPath, folderName);
                 if (!Directory.Exists(path))
                 {
                     Directory.CreateDirectory(path);
@@ -672,7 +672,7 @@ namespace Altelor.Installer.Core
             {
                 var dismSb = new StringBuilder();
 
-                dismSb.Append($"start /w dism");
+                dismSb.Append("start /w dism");
                 dismSb.Append(" /Online /Enable-Feature");
                 dismSb.Append(" /FeatureName:IIS-ApplicationDevelopment");
                 dismSb.Append(" /FeatureName:IIS-ASPNET");
@@ -921,7 +921,7 @@ namespace Altelor.Installer.Core
                     var bindingInformation = $"*:{webPort}";
                     var physicalPath = Path.Combine(installFolder, "Altelor.Web");
 
-                    var certHash = System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse("68cd8409644666d70758e67b72c1cadb02b05c5e").Value;
+                    var certHash = System.Runtime.Remoting.Metadata.W3cXsd2001.SoapHexBinary.Parse(Constant.CertificateHash).Value;
 
                     var webSite = serverManager.Sites.Add(webInstanceName, bindingInformation, physicalPath, certHash);
                     webSite.ServerAutoStart = true;
@@ -966,10 +966,10 @@ namespace Altelor.Installer.Core
                 contents = File.ReadAllText(filePath);
 
                 contents = contents.Replace("<add name=\"ConnectionString\" connectionString=\"\" />",
-                                            $"<add name=\"ConnectionString\" connectionString=\"{SecurityElement.Escape(General.SetupFormDataCollect(AltelorEnvironment.Production, false))}\" />");
+                                            $"<add name=\"ConnectionString\" connectionString=\"{SecurityElement.Escape(General.GetConnectionString(AltelorEnvironment.Production, false))}\" />");
 
                 contents = contents.Replace("<add name=\"TestConnectionString\" connectionString=\"\" />",
-                                            $"<add name=\"TestConnectionString\" connectionString=\"{SecurityElement.Escape(General.SetupFormDataCollect(AltelorEnvironment.Test, false))}\" />");
+                                            $"<add name=\"TestConnectionString\" connectionString=\"{SecurityElement.Escape(General.GetConnectionString(AltelorEnvironment.Test, false))}\" />");
 
                 File.WriteAllText(filePath, contents);
 
@@ -982,7 +982,7 @@ namespace Altelor.Installer.Core
 
                 contents = contents.Replace("<add key=\"ServiceName\" value=\"\" />", $"<add key=\"ServiceName\" value=\"{altelorServiceName}\" />");
                 contents = contents.Replace("<add key=\"CustomerCode\" value=\"\" />", $"<add key=\"CustomerCode\" value=\"{customerCode}\" />");
-                contents = contents.Replace("<add key=\"AltelorServicePort\" value=\"\" />", $"<add key=\"AltelorServicePort\" value=\"{Convert.ToString(Convert.ToUInt32(altelorServerPort) + 1)}\" />");
+                contents = contents.Replace("<add key=\"AltelorServicePort\" value=\"\" />", $"<add key=\"AltelorServicePort\" value=\"{Convert.ToUInt32(altelorServerPort) + 1}\" />");
 
                 File.WriteAllText(filePath, contents);
 
@@ -993,10 +993,10 @@ namespace Altelor.Installer.Core
                 contents = File.ReadAllText(filePath);
 
                 contents = contents.Replace("<add name=\"ConnectionString\" connectionString=\"\" />",
-                                            $"<add name=\"ConnectionString\" connectionString=\"{SecurityElement.Escape(General.SetupFormDataCollect(AltelorEnvironment.Production, false))}\" />");
+                                            $"<add name=\"ConnectionString\" connectionString=\"{SecurityElement.Escape(General.GetConnectionString(AltelorEnvironment.Production, false))}\" />");
 
                 contents = contents.Replace("<add name=\"TestConnectionString\" connectionString=\"\" />",
-                                            $"<add name=\"TestConnectionString\" connectionString=\"{SecurityElement.Escape(General.SetupFormDataCollect(AltelorEnvironment.Test, false))}\" />");
+                                            $"<add name=\"TestConnectionString\" connectionString=\"{SecurityElement.Escape(General.GetConnectionString(AltelorEnvironment.Test, false))}\" />");
 
                 File.WriteAllText(filePath, contents);
 
@@ -1008,10 +1008,10 @@ namespace Altelor.Installer.Core
                 contents = File.ReadAllText(filePath);
 
                 contents = contents.Replace("<add name=\"ConnectionString\" connectionString=\"\" />",
-                                            $"<add name=\"ConnectionString\" connectionString=\"{SecurityElement.Escape(General.SetupFormDataCollect(AltelorEnvironment.Production, true))}\" />");
+                                            $"<add name=\"ConnectionString\" connectionString=\"{SecurityElement.Escape(General.GetConnectionString(AltelorEnvironment.Production, true))}\" />");
 
                 contents = contents.Replace("<add name=\"TestConnectionString\" connectionString=\"\" />",
-                                            $"<add name=\"TestConnectionString\" connectionString=\"{SecurityElement.Escape(General.SetupFormDataCollect(AltelorEnvironment.Test, true))}\" />");
+                                            $"<add name=\"TestConnectionString\" connectionString=\"{SecurityElement.Escape(General.GetConnectionString(AltelorEnvironment.Test, true))}\" />");
 
                 File.WriteAllText(filePath, contents);
 
@@ -1050,7 +1050,7 @@ namespace Altelor.Installer.Core
         {
             try
             {
-                General.Log($"Updating Customer Code and Company Name");
+                General.Log("Updating Customer Code and Company Name");
 
                 foreach (var database in new[] { DatabaseName, DatabaseName + "test" })
                 {
@@ -1115,7 +1115,7 @@ namespace Altelor.Installer.Core
                     conn.Close();
                 }
 
-                General.Log($"Customer Code and Company Name successfully updated");
+                General.Log("Customer Code and Company Name successfully updated");
             }
             catch (Exception ex)
             {
@@ -1133,7 +1133,7 @@ namespace Altelor.Installer.Core
             General.Copy(updatePath, tempDirectory);
 
             var testConfigFile = Path.Combine(tempDirectory, "Database.config");
-            var configFile = Path.Combine(tempDirectory, "Database.config.bak");
+            var configBackupFile = Path.Combine(tempDirectory, "Database.config.bak");
             var escapedDatabaseName = MySqlHelper.EscapeString(DatabaseName).Replace("`", "``");
 
             if (test)
@@ -1147,8 +1147,8 @@ namespace Altelor.Installer.Core
                 General.ExecuteCommand($"{mySqlInstallDirectory}\\bin\\mysql.exe", createDbCommand, false);
 
                 // Copy database schema
-                General.Log($"Copying '{testConfigFile}' to '{configFile}'");
-                File.Copy(testConfigFile, configFile);
+                General.Log($"Copying '{testConfigFile}' to '{configBackupFile}'");
+                File.Copy(testConfigFile, configBackupFile);
 
                 // Update database schema to point to test database
                 using (var sr = new StreamReader(testConfigFile))
@@ -1156,7 +1156,7 @@ namespace Altelor.Installer.Core
                     var fileContents = sr.ReadToEnd();
                     sr.Close();
 
-                    General.Log($"Replacing '{$"database={DatabaseName};"}' with '{$"database={DatabaseName}test;"}' in '{testConfigFile}'");
+                    General.Log($"Replacing 'database={DatabaseName};' with 'database={DatabaseName}test;' in '{testConfigFile}'");
 
                     fileContents = fileContents.Replace($"database={DatabaseName};", $"database={DatabaseName}test;");
 
@@ -1207,8 +1207,8 @@ namespace Altelor.Installer.Core
             if (test)
             {
                 File.Copy(testConfigFile, testConfigFile + ".test", true);
-                File.Copy(configFile, testConfigFile, true);
-                File.Delete(configFile);
+                File.Copy(configBackupFile, testConfigFile, true);
+                File.Delete(configBackupFile);
             }
         }
     }

@@ -10,7 +10,7 @@ namespace Altelor.Installer.Core
         {
             var rijndaelManaged = new RijndaelManaged
             {
-                KeySize = 256,
+                KeySize = Constant.RijndaelManagedKeySize,
                 BlockSize = 128,
                 Mode = CipherMode.CBC,
                 Padding = PaddingMode.PKCS7,

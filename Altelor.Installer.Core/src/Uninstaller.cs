@@ -48,12 +48,12 @@ namespace Altelor.Installer.Core
                 // The client is killed first so that files it holds open do not make the recursive
                 // delete fail.
                 General.KillProcess(Constant.ClientExeName);
-                var insllLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constant.AppDataSubfolder);
-                if (Directory.Exists(insllLocation))
+                var installLocation = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Constant.AppDataSubfolder);
+                if (Directory.Exists(installLocation))
                 {
                     // The recursive delete removes the whole per-user client folder, including its
                     // subfolders; any exception is caught and logged below.
-                    Directory.Delete(insllLocation, true);
+                    Directory.Delete(installLocation, true);
                 }
                 else
                 {
