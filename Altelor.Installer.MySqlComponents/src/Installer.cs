@@ -22,7 +22,7 @@ namespace Altelor.Installer.MySqlComponents
         private static string port = string.Empty;
 
         /// <summary>
-        /// The my sq l checked
+        /// Whether MySQL was checked for install ("1")
         /// </summary>
         private static string mySqlChecked = string.Empty;
 
@@ -138,7 +138,7 @@ namespace Altelor.Installer.MySqlComponents
             try
             {
                 // Read MariaDB download location
-                General.Log("MariaDbDownloadLocationPath = https://downloads.example/public/MariaDbDownloadLocation.txt");
+                General.Log("MariaDbDownloadLocationPath = " + Constant.MariaDbDownloadLocationPath);
                 Uri mariaDbDownloadLocation;
                 using (var webClient = new WebClient())
                 {
@@ -319,14 +319,12 @@ namespace Altelor.Installer.MySqlComponents
                 General.ExecuteCommand(string.Format("{0}\\bin\\mysql.exe", mySqlInstallDirectory), arguments, true);
 
                 // Create user
-                string user = Username;
-                string password = Password;
-                General.Log(string.Format("Configuring '{0}' MySQL user", user));
-                arguments = string.Format("--user=root --password=ROOT_PASSWORD_PLACEHOLDER --execute=\"CREATE USER '{0}'@'%' IDENTIFIED BY '{1}';\"", MySqlHelper.EscapeString(user), MySqlHelper.EscapeString(password));
+                General.Log(string.Format("Configuring '{0}' MySQL user", Username));
+                arguments = string.Format("--user=root --password=ROOT_PASSWORD_PLACEHOLDER --execute=\"CREATE USER '{0}'@'%' IDENTIFIED BY '{1}';\"", MySqlHelper.EscapeString(Username), MySqlHelper.EscapeString(Password));
                 General.ExecuteCommand(string.Format("{0}\\bin\\mysql.exe", mySqlInstallDirectory), arguments, true);
 
                 // Grant privilegs
-                arguments = string.Format("--user=root --password=ROOT_PASSWORD_PLACEHOLDER --execute=\"GRANT ALL PRIVILEGES ON *.* TO '{0}'@'%';\"", MySqlHelper.EscapeString(user));
+                arguments = string.Format("--user=root --password=ROOT_PASSWORD_PLACEHOLDER --execute=\"GRANT ALL PRIVILEGES ON *.* TO '{0}'@'%';\"", MySqlHelper.EscapeString(Username));
                 General.ExecuteCommand(string.Format("{0}\\bin\\mysql.exe", mySqlInstallDirectory), arguments, true);
 
                 // Remove anonymous user
@@ -337,7 +335,7 @@ namespace Altelor.Installer.MySqlComponents
                 arguments = "--user=root --password=ROOT_PASSWORD_PLACEHOLDER --execute=\"FLUSH PRIVILEGES;\"";
                 General.ExecuteCommand(string.Format("{0}\\bin\\mysql.exe", mySqlInstallDirectory), arguments, true);
 
-                General.Log(string.Format("MySQL user '{0}' created successfully", user));
+                General.Log(string.Format("MySQL user '{0}' created successfully", Username));
             }
             catch (Exception ex)
             {
